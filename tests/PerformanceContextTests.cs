@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using MATPerformanceCounter;
 using Xunit;
 
 namespace MATPerformanceCounter.Tests

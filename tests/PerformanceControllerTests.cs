@@ -2,7 +2,6 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
-using MATPerformanceCounter;
 using Xunit;
 
 // The controller logs to .\MATPC.log in the working directory, which is the process's own: one test at a time.
