@@ -13,9 +13,14 @@ namespace MATPerformanceCounter.Tests
     {
         public static readonly string MatStandIn = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../stubs/MAT/bin/Debug/net10.0/MAT"));
 
+        public static string NewFolder()
+        {
+            return Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+        }
+
         public PerformanceControllerTests()
         {
-            Directory.SetCurrentDirectory(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName);
+            Directory.SetCurrentDirectory(NewFolder());
         }
 
         static string CloseAndReadLog(PerformanceController controller)

@@ -10,7 +10,7 @@ namespace MATPerformanceCounter.Tests
         [Fact]
         public void LogsTheGamesMessagesUntilTheGameEnds()
         {
-            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
+            var folder = PerformanceControllerTests.NewFolder();
             var game = Process.Start(new ProcessStartInfo(PerformanceControllerTests.MatStandIn, "8") { WorkingDirectory = folder, UseShellExecute = false });
             var counter = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "MATPerformanceCounter.exe") + "\"") { WorkingDirectory = folder, UseShellExecute = false });
 
