@@ -89,7 +89,7 @@ namespace MATPerformanceCounter
 
         public void UpdateSystemPerformance()
         {
-            TotalCpuUsage = TotalCpuCounter.NextValue() / Environment.ProcessorCount;
+            TotalCpuUsage = TotalCpuCounter.NextValue();
             AvailableMemory = AvailableMemoryCounter.NextValue() / 1024.0f;
             CommittedMemory = CommittedMemoryCounter.NextValue() / 1024.0f / 1024.0f;
         }
@@ -119,6 +119,8 @@ namespace MATPerformanceCounter
                 var i = (int)(id);
                 ProcessPool.Remove(i);
             }
+
+            InvalidProcess.Clear();
 
             LastUpdateTime = DateTime.Now;
         }
