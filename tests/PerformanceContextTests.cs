@@ -13,7 +13,7 @@ namespace MATPerformanceCounter.Tests
         {
             public PooledContext(params ProcessPerformance[] processes)
             {
-                foreach (var process in processes) ProcessPool.Add(process.Id, process);
+                foreach (var process in processes) Add(process);
                 LastUpdateTime = DateTime.Now;
             }
 
@@ -50,6 +50,7 @@ namespace MATPerformanceCounter.Tests
             context.Add(Process(7, "exited", 0, 0));
             Assert.DoesNotContain(7L, context.GetCpuUsageTop(100).Select(d => d.Id));
 
+            // A readable process under the same id: this one, by Mono's "pid/name" instance name.
             var self = System.Diagnostics.Process.GetCurrentProcess();
             var process = Process(7, self.Id + "/" + self.ProcessName, 0, 0);
             process.CpuCounter = new PerformanceCounter("Process", "% Processor Time", process.Name);
