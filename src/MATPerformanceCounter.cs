@@ -116,8 +116,7 @@ namespace MATPerformanceCounter
 
             foreach (var id in InvalidProcess)
             {
-                var i = (int)(id);
-                ProcessPool.Remove(i);
+                ProcessPool.Remove(id);
             }
 
             InvalidProcess.Clear();
