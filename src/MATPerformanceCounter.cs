@@ -187,8 +187,8 @@ namespace MATPerformanceCounter
                     cpu = mo["Name"].ToString();
                 }
 
-                ManagementObjectSearcher mosVoice = new ManagementObjectSearcher("Select * from Win32_VideoController");
-                foreach (ManagementObject mo in mosVoice.Get())
+                ManagementObjectSearcher mosVideo = new ManagementObjectSearcher("Select * from Win32_VideoController");
+                foreach (ManagementObject mo in mosVideo.Get())
                 {
                     gpu = mo["Name"].ToString();
                     gpuRam = mo["AdapterRAM"].ToString();
