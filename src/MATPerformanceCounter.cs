@@ -299,7 +299,7 @@ namespace MATPerformanceCounter
             logFile.Close();
 
             logFile = null;
-            logWriter = null; ;
+            logWriter = null;
         }
 
         public void OnMatPostMessage(long proId, int fps)
