@@ -258,14 +258,14 @@ namespace MATPerformanceCounter
 
             foreach (var info in cpuUsageTop)
             {
-                Log(string.Format("[C] - {0:D6}\t\t{1}\t\t{2}%\t\t{3} MB", info.Id, info.Name.ToString().PadRight(50), info.CpuUsage.ToString("N").PadLeft(6), info.WorkingSet.ToString("N").PadLeft(15)));
+                Log(string.Format("[C] - {0:D6}\t\t{1}\t\t{2}%\t\t{3} MB", info.Id, info.Name.PadRight(50), info.CpuUsage.ToString("N").PadLeft(6), info.WorkingSet.ToString("N").PadLeft(15)));
             }
 
             var memoryUsageTop = matpc.GetMemoryUsageTop(5);
 
             foreach (var info in memoryUsageTop)
             {
-                Log(string.Format("[M] - {0:D6}\t\t{1}\t\t{2}%\t\t{3} MB", info.Id, info.Name.ToString().PadRight(50), info.CpuUsage.ToString("N").PadLeft(6), info.WorkingSet.ToString("N").PadLeft(15)));
+                Log(string.Format("[M] - {0:D6}\t\t{1}\t\t{2}%\t\t{3} MB", info.Id, info.Name.PadRight(50), info.CpuUsage.ToString("N").PadLeft(6), info.WorkingSet.ToString("N").PadLeft(15)));
             }
         }
         
